@@ -1,0 +1,16 @@
+namespace Obsaria.Signage.Cloud.ClientCore;
+
+/// <summary>The pre-swap seam: checks that a staged image is launchable before it replaces the
+/// running one.</summary>
+public interface IStagedImageCheck
+{
+    /// <summary>Single-file magic check of a staged file against its expected version. Null = launchable.</summary>
+    string? RefusalFor(string filePath, string expectedVersion);
+
+    /// <summary>Folder install gate for an extracted archive. Null = launchable.</summary>
+    string? FolderRefusalFor(string extractedDir, ArchiveLayout layout, string expectedVersion)
+    {
+        // Default forwards the single-file magic/version check on the LAUNCH file.
+        return RefusalFor(Path.Combine(extractedDir, layout.MainExe), expectedVersion);
+    }
+}
