@@ -195,7 +195,7 @@ public static class QrMatrix
         byte[][] ecblocks = new byte[blockCount][];
         for (int i = 0; i < blockCount; i++)
         {
-            datablocks[i] = payload[(i * blockLength)..((i + 1) * blockLength)];
+            datablocks[i] = payload.AsSpan(i * blockLength, blockLength).ToArray();
             ecblocks[i] = ReedSolomon(datablocks[i], ecLength);
         }
         List<byte> interleaved = new(TotalCodewords[version]);

@@ -31,7 +31,7 @@ public static class SchemaRegistry
             using var reader = new StreamReader(stream);
             // A resource named "schema/envelope.schema.json" is stored under "envelope"; a later
             // resource mapping to the same name overwrites the earlier one.
-            var name = resource["schema/".Length..].Replace(".schema.json", string.Empty, StringComparison.Ordinal);
+            var name = resource["schema/".Length..].Replace(".schema.json", string.Empty);
             schemas[name] = JsonSchema.FromText(reader.ReadToEnd());
         }
         // An empty registry means the build embedded nothing, so fail at load rather than reject
