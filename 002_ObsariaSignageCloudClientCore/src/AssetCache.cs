@@ -23,13 +23,13 @@ public sealed class AssetCache
     }
 
     /// <summary>The MIME types the cache accepts.</summary>
-    public static readonly IReadOnlySet<string> AllowedMimes = new HashSet<string>(StringComparer.Ordinal)
+    public static readonly ISet<string> AllowedMimes = new HashSet<string>(StringComparer.Ordinal)
     {
         "image/png", "image/jpeg", "image/webp", "video/mp4", "video/webm",
     };
 
     /// <summary>The video MIME types.</summary>
-    public static readonly IReadOnlySet<string> VideoMimes = new HashSet<string>(StringComparer.Ordinal)
+    public static readonly ISet<string> VideoMimes = new HashSet<string>(StringComparer.Ordinal)
     {
         "video/mp4", "video/webm",
     };
@@ -99,7 +99,7 @@ public sealed class AssetCache
             using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             long total = 0;
 
-            await using (var outFile = File.Create(tmp))
+            using (var outFile = File.Create(tmp))
             {
                 var buffer = new byte[64 * 1024];
                 int read;
@@ -142,7 +142,7 @@ public sealed class AssetCache
     /// Removes files no longer named by <paramref name="referencedHashes"/> and any stray temp file
     /// left behind by a crash. Returns the number of files removed.
     /// </summary>
-    public int Prune(IReadOnlySet<string> referencedHashes)
+    public int Prune(ISet<string> referencedHashes)
     {
         ArgumentNullException.ThrowIfNull(referencedHashes);
 

@@ -8,9 +8,5 @@ public interface IStagedImageCheck
     string? RefusalFor(string filePath, string expectedVersion);
 
     /// <summary>Folder install gate for an extracted archive. Null = launchable.</summary>
-    string? FolderRefusalFor(string extractedDir, ArchiveLayout layout, string expectedVersion)
-    {
-        // Default forwards the single-file magic/version check on the LAUNCH file.
-        return RefusalFor(Path.Combine(extractedDir, layout.MainExe), expectedVersion);
-    }
+    string? FolderRefusalFor(string extractedDir, ArchiveLayout layout, string expectedVersion);
 }

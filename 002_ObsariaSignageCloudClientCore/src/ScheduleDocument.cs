@@ -14,7 +14,7 @@ public static class ScheduleDocument
 
     /// <summary>body: the /api/player/schedule envelope; allowedMinors: the pinned set.
     /// Throws ProtocolException("unknown_schedule_minor") when the declared version is not allowed.</summary>
-    public static ParsedSchedule Parse(JsonObject body, IReadOnlySet<string> allowedMinors)
+    public static ParsedSchedule Parse(JsonObject body, ISet<string> allowedMinors)
     {
         ArgumentNullException.ThrowIfNull(body);
         ArgumentNullException.ThrowIfNull(allowedMinors);
@@ -84,7 +84,7 @@ public static class ScheduleDocument
     /// <summary>Drops every plan whose output_key is absent from the present-output inventory and sets
     /// aside plans whose viewport does not fit the group canvas. Plans the server omitted are NOT this
     /// step's concern.</summary>
-    public static PlanIntersection IntersectWithInventory(ParsedSchedule parsed, IReadOnlySet<string> presentOutputKeys)
+    public static PlanIntersection IntersectWithInventory(ParsedSchedule parsed, ISet<string> presentOutputKeys)
     {
         ArgumentNullException.ThrowIfNull(parsed);
         ArgumentNullException.ThrowIfNull(presentOutputKeys);

@@ -10,8 +10,8 @@ namespace Obsaria.Signage.Cloud.ClientCore.Rendering;
 /// <paramref name="BrowserZones"/>; null when the audio zone fell over the bound or no video
 /// plays unmuted.</param>
 public sealed record ZoneMediaPlan(
-    IReadOnlySet<string> BrowserZones,
-    IReadOnlySet<string> OverCapZones,
+    ISet<string> BrowserZones,
+    ISet<string> OverCapZones,
     string? AudioZoneId
 )
 {

@@ -117,7 +117,7 @@ public sealed class OpenMeteoSource : IWeatherSource, IDisposable
 
     private static async Task<byte[]> ReadCappedAsync(HttpContent content, CancellationToken ct)
     {
-        await using var stream = await content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using var stream = await content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         using var ms = new MemoryStream();
         var buffer = new byte[16 * 1024];
         while (true)
