@@ -61,6 +61,83 @@ app.MapPost("/stub/claim/{code}", (string code, string? bad) =>
     return e is null ? StandInCloud.Error(404, "unknown_code") : StandInCloud.Json(new JsonObject { ["player_id"] = cloud.Claim(e, bad) });
 });
 
+// The player's API under api_base_url: every call signed with the device key (RequestSignature).
+app.MapGet("/api/player/schedule", async (HttpContext ctx) =>
+{
+    var (_, _, refusal) = await cloud.AuthenticateAsync(ctx);
+    if (refusal is not null) return refusal;
+    if (cloud.Schedule is not { } schedule) return StandInCloud.Error(404, "no_schedule");
+    ctx.Response.Headers.ETag = "\"" + schedule.Etag + "\"";
+    return ctx.Request.Headers.IfNoneMatch.ToString() == "\"" + schedule.Etag + "\""
+        ? Results.StatusCode(304)
+        : Results.Bytes(schedule.Envelope, "application/json");
+});
+
+app.MapGet("/api/player/assets/{sha256}", async (HttpContext ctx, string sha256) =>
+{
+    var (_, _, refusal) = await cloud.AuthenticateAsync(ctx);
+    if (refusal is not null) return refusal;
+    return cloud.AssetPath(sha256) is { } path ? Results.File(path, StandInCloud.MimeOf(path)) : StandInCloud.Error(404, "unknown_asset");
+});
+
+app.MapPost("/api/player/heartbeat", async (HttpContext ctx) =>
+{
+    var (keyId, body, refusal) = await cloud.AuthenticateAsync(ctx);
+    if (refusal is not null) return refusal;
+    if (cloud.VerifyEnvelope(body, "heartbeat", keyId!) is not { } heartbeat) return StandInCloud.Error(400, "E-PROTOCOL");
+    cloud.Record("heartbeats", keyId!, heartbeat);
+    foreach (var result in heartbeat["command_results"]!.AsArray()) cloud.Record("command_results", keyId!, result!.AsObject());
+    return StandInCloud.Json(new JsonObject { ["schedule_etag"] = cloud.Schedule?.Etag, ["commands"] = cloud.TakeCommands() });
+});
+
+app.MapPost("/api/player/proof-of-play", async (HttpContext ctx) =>
+{
+    var (keyId, body, refusal) = await cloud.AuthenticateAsync(ctx);
+    if (refusal is not null) return refusal;
+    if (cloud.VerifyEnvelope(body, "proof_of_play_batch", keyId!) is not { } batch) return StandInCloud.Error(400, "E-PROTOCOL");
+    foreach (var play in batch["plays"]!.AsArray()) cloud.Record("plays", keyId!, play!.AsObject());
+    return Results.NoContent();
+});
+
+// The rest of the portal.
+app.MapPut("/stub/schedule", async (HttpContext ctx) =>
+{
+    try
+    {
+        return StandInCloud.Json(new JsonObject { ["etag"] = cloud.Publish(await StandInCloud.ReadBodyAsync(ctx)) });
+    }
+    catch (ProtocolException ex)
+    {
+        return StandInCloud.Error(400, ex.Reason);
+    }
+});
+
+app.MapPost("/stub/commands", async (HttpContext ctx) =>
+{
+    try
+    {
+        var command = StrictJson.ParseObject(await StandInCloud.ReadBodyAsync(ctx), MessageLimits.BodyLimit("command"));
+        SchemaRegistry.Validate(MessageLimits.BodySchema("command", command), command);
+        cloud.Commands.Enqueue(command);
+        return Results.NoContent();
+    }
+    catch (ProtocolException ex)
+    {
+        return StandInCloud.Error(400, ex.Reason);
+    }
+});
+
+app.MapPost("/stub/forget/{playerId}", (string playerId) =>
+    cloud.Forget("dev-" + playerId) ? Results.NoContent() : StandInCloud.Error(404, "unknown_player"));
+
+app.MapGet("/stub/log", () => cloud.LogJson());
+
+app.MapGet("/stub/files/{name}", (string name) =>
+{
+    string path = Path.Combine(dataDir, "files", name);
+    return name == Path.GetFileName(name) && File.Exists(path) ? Results.File(path, "application/octet-stream") : StandInCloud.Error(404, "unknown_file");
+});
+
 Console.WriteLine($"cloud stand-in on {cloud.BaseUrl}; trust anchor {Path.Combine(dataDir, "trust-anchor.json")}");
 app.Run();
 
@@ -85,13 +162,19 @@ internal sealed class DeviceKeys : IKeyResolver
     public bool IsRevoked(string keyId) => false;
 }
 
+/// <summary>The current schedule: its envelope and the etag of its body.</summary>
+internal sealed record PublishedSchedule(string Etag, byte[] Envelope);
+
 /// <summary>The stand-in's state: its keys (anchor, and a server key the anchor endorses in a
-/// one-entry keyset), enrolments and devices.</summary>
+/// one-entry keyset), enrolments, devices, the schedule, queued commands and what it received.</summary>
 internal sealed class StandInCloud
 {
     private readonly string _dir;
     private readonly IKeySigner _server;
     private readonly JsonArray _keysets;
+    private readonly InMemoryReplayCache _replay = new(TimeProvider.System, bootFloor: true);
+    private readonly JsonObject _log = new() { ["heartbeats"] = new JsonArray(), ["command_results"] = new JsonArray(), ["plays"] = new JsonArray() };
+    private readonly ConcurrentDictionary<string, (DateTime Written, string Sha256)> _assetHashes = new(StringComparer.Ordinal);
 
     public StandInCloud(string dir, string baseUrl)
     {
@@ -118,12 +201,117 @@ internal sealed class StandInCloud
             foreach (var kv in JsonNode.Parse(File.ReadAllText(DevicesPath))!.AsObject())
                 Devices.ByKeyId[kv.Key] = kv.Value!.GetValue<string>();
         }
+        if (File.Exists(SchedulePath)) Publish(File.ReadAllBytes(SchedulePath));
     }
 
     public string BaseUrl { get; }
     public ConcurrentDictionary<string, Enrolment> Enrolments { get; } = new(StringComparer.Ordinal);
     public DeviceKeys Devices { get; } = new();
+    public PublishedSchedule? Schedule { get; private set; }
+    public ConcurrentQueue<JsonObject> Commands { get; } = new();
     private string DevicesPath => Path.Combine(_dir, "devices.json");
+    private string SchedulePath => Path.Combine(_dir, "schedule-body.json");
+
+    /// <summary>Signs a schedule body as the schedule envelope served from now on; its etag
+    /// follows the body, so signing the same body again after a restart changes nothing.</summary>
+    public string Publish(byte[] bodyBytes)
+    {
+        var body = StrictJson.ParseObject(bodyBytes, MessageLimits.BodyLimit("schedule"));
+        SchemaRegistry.Validate(MessageLimits.BodySchema("schedule", body), body);
+        var envelope = Envelope.Sign("schedule", body, _server, DateTimeOffset.UtcNow, MessageLimits.MaxLifetime("schedule"));
+        Schedule = new PublishedSchedule(Jcs.Sha256Hex(body)[..32], Jcs.CanonicalBytes(envelope));
+        File.WriteAllBytes(SchedulePath, bodyBytes);
+        return Schedule.Etag;
+    }
+
+    /// <summary>The queued commands, each signed as a command envelope, for one heartbeat's answer.</summary>
+    public JsonArray TakeCommands()
+    {
+        var commands = new JsonArray();
+        while (Commands.TryDequeue(out var command))
+            commands.Add(Envelope.Sign("command", command, _server, DateTimeOffset.UtcNow, MessageLimits.MaxLifetime("command")));
+        return commands;
+    }
+
+    /// <summary>Checks a player request's signature; the device key id, the body, and the refusal
+    /// (401 E-AUTH for a device it does not know or no longer knows) if any.</summary>
+    public async Task<(string? KeyId, byte[] Body, IResult? Refusal)> AuthenticateAsync(HttpContext ctx)
+    {
+        var body = await ReadBodyAsync(ctx);
+        var h = ctx.Request.Headers;
+        try
+        {
+            var presented = new RequestSignature.Signed(h[RequestSignature.KeyIdHeader].ToString(), h[RequestSignature.IssuedAtHeader].ToString(),
+                h[RequestSignature.NonceHeader].ToString(), h[RequestSignature.BodyHashHeader].ToString(), h[RequestSignature.SignatureHeader].ToString());
+            string keyId = RequestSignature.Verify(presented, ctx.Request.Method, ctx.Request.PathBase + ctx.Request.Path,
+                ctx.Request.QueryString.Value?.TrimStart('?') ?? "", body, Devices, TimeProvider.System, _replay);
+            return (keyId, body, null);
+        }
+        catch (ProtocolException ex)
+        {
+            return (null, body, Json(new JsonObject { ["error"] = "E-AUTH", ["reason"] = ex.Reason }, 401));
+        }
+    }
+
+    /// <summary>A player envelope's body when it verifies and is signed by the calling device, else null.</summary>
+    public JsonObject? VerifyEnvelope(byte[] bytes, string type, string keyId)
+    {
+        try
+        {
+            var body = Envelope.Verify(bytes, type, Devices, DateTimeOffset.UtcNow);
+            return TrustAnchor.Str(JsonNode.Parse(bytes)!.AsObject(), "key_id") == keyId ? body : null;
+        }
+        catch (ProtocolException)
+        {
+            return null;
+        }
+    }
+
+    public void Record(string kind, string keyId, JsonObject entry)
+    {
+        lock (_log) _log[kind]!.AsArray().Add(new JsonObject { ["player_id"] = keyId["dev-".Length..], ["body"] = entry.DeepClone() });
+    }
+
+    public IResult LogJson()
+    {
+        lock (_log) return Json(_log);
+    }
+
+    public bool Forget(string deviceKeyId)
+    {
+        bool known = Devices.ByKeyId.TryRemove(deviceKeyId, out _);
+        SaveDevices();
+        return known;
+    }
+
+    /// <summary>The file in DATA/assets/ whose content has this sha256.</summary>
+    public string? AssetPath(string sha256)
+    {
+        string dir = Path.Combine(_dir, "assets");
+        if (!Directory.Exists(dir)) return null;
+        foreach (var path in Directory.EnumerateFiles(dir))
+        {
+            var written = File.GetLastWriteTimeUtc(path);
+            if (!_assetHashes.TryGetValue(path, out var known) || known.Written != written)
+            {
+                using var stream = File.OpenRead(path);
+                known = (written, Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(stream)));
+                _assetHashes[path] = known;
+            }
+            if (known.Sha256 == sha256) return path;
+        }
+        return null;
+    }
+
+    public static string MimeOf(string path) => Path.GetExtension(path).ToLowerInvariant() switch
+    {
+        ".png" => "image/png",
+        ".jpg" or ".jpeg" => "image/jpeg",
+        ".webp" => "image/webp",
+        ".mp4" => "video/mp4",
+        ".webm" => "video/webm",
+        _ => "application/octet-stream",
+    };
 
     public Enrolment StartEnrolment(string publicKey, string nonce)
     {
@@ -162,7 +350,7 @@ internal sealed class StandInCloud
     {
         var all = new JsonObject();
         foreach (var kv in Devices.ByKeyId) all[kv.Key] = kv.Value;
-        File.WriteAllText(DevicesPath, all.ToJsonString());
+        lock (Devices) File.WriteAllText(DevicesPath, all.ToJsonString());
     }
 
     public static async Task<byte[]> ReadBodyAsync(HttpContext ctx)

@@ -14,6 +14,7 @@ namespace Obsaria.Signage.Cloud.Tests;
 public sealed class StandIn : IDisposable
 {
     private static readonly HttpClient Http = new();
+    private static readonly ConcurrentBag<string> Dirs = new();
     private readonly Process _process;
 
     public StandIn()
@@ -37,7 +38,12 @@ public sealed class StandIn : IDisposable
     public string Url { get; }
     public string Data { get; }
 
-    public static string NewDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"))).FullName;
+    public static string NewDir()
+    {
+        string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"))).FullName;
+        Dirs.Add(dir);
+        return dir;
+    }
 
     public static async Task Until(Func<bool> condition, int seconds = 20)
     {
@@ -65,8 +71,12 @@ public sealed class StandIn : IDisposable
 
     public void Dispose()
     {
-        try { _process.Kill(); } catch (InvalidOperationException) { }
+        try { _process.Kill(); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
         _process.Dispose();
+        foreach (var dir in Dirs)
+        {
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
     }
 }
 
@@ -101,7 +111,7 @@ public sealed class Wire : DelegatingHandler
         if (Drop(request)) throw new HttpRequestException("dropped by the test");
         var response = await base.SendAsync(request, ct);
         Seen.Enqueue($"{request.Method} {path} {(int)response.StatusCode}");
-        if (Rewrite is not null && response.Content is not null)
+        if (Rewrite is not null && response.Content?.Headers.ContentType?.MediaType == "application/json")
         {
             string text = await response.Content.ReadAsStringAsync();
             response.Content = new StringContent(Rewrite(path, text), Encoding.UTF8, "application/json");
