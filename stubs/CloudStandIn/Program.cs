@@ -34,7 +34,7 @@ app.MapPost("/devices/enroll", async (HttpContext ctx) =>
         if (!Ed25519Crypto.VerifyBase64Url(TrustAnchor.Str(body, "public_key"),
                 Domain.Prefixed(Domain.Enroll, Jcs.CanonicalBytes(unsigned)), TrustAnchor.Str(body, "signature")))
             throw new ProtocolException("enroll_signature_invalid");
-        TrustAnchor.Str(body, "enroll_nonce");
+        TrustAnchor.Str(body, "enroll_nonce"); // required: the claim binding is signed over it
     }
     catch (ProtocolException ex)
     {
