@@ -52,7 +52,7 @@ internal static class Program
         var logger = new RollingLogger(logPath);
         WebRuntime.Initialize(state, logger.Info);
         logger.Info($"starting; server={server}; state={state}; cache={cacheDir}");
-        string expectedExe = Environment.ProcessPath;
+        string expectedExe = PlayerExecutable.Path;
 
         string version = UpdateVersion.FromAssembly(Assembly.GetExecutingAssembly());
         string releaseKey = ReleaseTrust.FromAssembly(Assembly.GetExecutingAssembly());
@@ -273,7 +273,7 @@ internal static class Program
     /// </summary>
     private static bool Relaunch(string[] args, RollingLogger logger)
     {
-        string exe = Environment.ProcessPath;
+        string exe = PlayerExecutable.Path;
         if (exe is null)
         {
             return false;

@@ -1,5 +1,3 @@
-using Obsaria.Signage.Cloud.ClientCore.Repositories;
-using Obsaria.Signage.Cloud.ClientCore.Services;
 using Obsaria.Signage.Cloud.ClientCore.Web;
 using Obsaria.Signage.Cloud.ClientCore.Rendering;
 using Obsaria.Signage.Cloud.Protocol;
@@ -88,7 +86,7 @@ internal sealed class WebZoneHost : IDisposable
             return;
         }
 
-        Present(bounds, "https://portal.displaycloud.example/player/video-frame", html, dir);
+        Present(bounds, WebGuards.VideoFrameUrl, html, dir);
     }
 
     private void Present(System.Drawing.Rectangle bounds, string itemUrl,
@@ -229,7 +227,7 @@ internal sealed class WebZoneHost : IDisposable
                 // DenyCors: the video page may load media from this host, while
                 // cross-origin reads of it stay denied.
                 core.SetVirtualHostNameToFolderMapping(
-                    "media.displaycloud.example", _videoDir,
+                    WebGuards.VideoHost, _videoDir,
                     Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.DenyCors);
                 _mappedVideoDir = _videoDir;
             }
@@ -254,7 +252,7 @@ internal sealed class WebZoneHost : IDisposable
     private void UnmapVideoDir(Microsoft.Web.WebView2.Core.CoreWebView2 core)
     {
         if (_mappedVideoDir is null) return;
-        try { core.ClearVirtualHostNameToFolderMapping("media.displaycloud.example"); }
+        try { core.ClearVirtualHostNameToFolderMapping(WebGuards.VideoHost); }
         catch (Exception) { }
         _mappedVideoDir = null;
     }
@@ -265,7 +263,7 @@ internal sealed class WebZoneHost : IDisposable
     /// </summary>
     private void EnsureRequestFilter(Microsoft.Web.WebView2.Core.CoreWebView2 core, string itemUrl)
     {
-        Add("https://portal.displaycloud.example/*");
+        Add(WebGuards.FrameOrigin + "/*");
         if (WebUrlPolicy.IsAllowed(itemUrl, out var itemUri) && itemUri is not null)
             Add(WebUrlPolicy.OriginOf(itemUri) + "/widgets/*");
 
@@ -334,7 +332,7 @@ internal sealed class WebZoneHost : IDisposable
             }
             // Exact ordinal comparison, so a query string or different casing gets the 404 rather
             // than the video page.
-            string? html = string.Equals(e.Request.Uri, "https://portal.displaycloud.example/player/video-frame", StringComparison.Ordinal)
+            string? html = string.Equals(e.Request.Uri, WebGuards.VideoFrameUrl, StringComparison.Ordinal)
                 ? _videoHtml
                 : string.Equals(e.Request.Uri, WebGuards.FrameUrlFor(_itemUrl), StringComparison.Ordinal)
                     ? WebGuards.FrameHtml(_itemUrl)

@@ -65,7 +65,7 @@ public sealed partial class WindowsDisplayProbe : IOutputProbe
         var modes = new DisplayConfigModeInfo[modeCount];
         // The mode array is required by the call but never read; only the paths are used.
         if (QueryDisplayConfig(QdcOnlyActivePaths, ref pathCount, paths, ref modeCount, modes,
-            nint.Zero) != ErrorSuccess) return result;
+            IntPtr.Zero) != ErrorSuccess) return result;
 
         // pathCount is updated by QueryDisplayConfig to the number actually filled, which may be
         // fewer than the array length.
