@@ -182,6 +182,13 @@ public sealed class PlayerForm : Form
             Close();
             return;
         }
+        if (AuthRefusalNotice.Applies(_engine.State, _engine.Detail) && _windows.HasOutputWindows)
+        {
+            // The output windows are topmost and would hide the notice; this screen has nothing
+            // it may play until it is added again.
+            _logger.Info("E-AUTH: output windows closed to show the notice");
+            _windows.CloseAll();
+        }
         Invalidate();
     }
 
