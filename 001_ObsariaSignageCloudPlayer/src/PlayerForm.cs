@@ -189,6 +189,12 @@ public sealed class PlayerForm : Form
             _logger.Info("E-AUTH: output windows closed to show the notice");
             _windows.CloseAll();
         }
+        else if (_engine.State == EngineState.Online && !_windows.HasOutputWindows && _engine.Schedule is { } schedule)
+        {
+            // Accepted again after a refusal: the schedule the windows were closed on plays again,
+            // since an unchanged etag brings no new snapshot.
+            ApplySchedule(schedule);
+        }
         Invalidate();
     }
 
