@@ -245,11 +245,19 @@ public sealed class PlayerForm : Form
             result = CommandResult.Failed(ex is ProtocolException ? ex.Message : "command_failed");
         }
         _logger.Info($"command {command.Name} ({command.CommandId}) -> {result.Status}");
-        _engine.CompleteCommand(command.CommandId, result);
         if (relaunch)
         {
-            RelaunchAndClose();
+            // The result goes with the next heartbeat; relaunching before it is accepted would
+            // leave the command unanswered.
+            Action? sent = null;
+            sent = () =>
+            {
+                _engine.HeartbeatAccepted -= sent;
+                Post(RelaunchAndClose);
+            };
+            _engine.HeartbeatAccepted += sent;
         }
+        _engine.CompleteCommand(command.CommandId, result);
     }
 
     private void BuildTerms()
