@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using Obsaria.Signage.Cloud.ClientCore;
 using Obsaria.Signage.Cloud.ClientCore.Rendering;
@@ -95,7 +96,8 @@ public sealed class OutputWindow : Form
             _hosts[key].Dispose();
             _hosts.Remove(key);
         }
-        foreach (var zonePlan in plan.Zones)
+        // A zone off the output's part of the canvas is not shown, so it does not play here either.
+        foreach (var zonePlan in plan.Zones.Where(z => ZoneRect(z).IntersectsWith(ClientRectangle)))
         {
             var zone = new ZoneRun(zonePlan, EntriesOf(zonePlan, entries));
             zone.Timer.Tick += (_, _) => OnItemEnded(zone);
@@ -294,17 +296,38 @@ public sealed class OutputWindow : Form
         }
     }
 
-    /// <summary>A zone's rectangle in this window: the plan's zone coordinates are in the layout
-    /// canvas (the viewport when the layout has none), scaled to the window.</summary>
+    /// <summary>A zone's rectangle in this window: where its corners land through
+    /// <see cref="CanvasToWindow"/>.</summary>
     private Rectangle ZoneRect(ZonePlan zone)
     {
-        int refW = _plan.LayoutCanvas is { WPx: > 0 } canvas ? canvas.WPx : _plan.Viewport.WPx;
-        int refH = _plan.LayoutCanvas is { HPx: > 0 } canvasH ? canvasH.HPx : _plan.Viewport.HPx;
-        double sx = refW > 0 ? (double)ClientSize.Width / refW : 1;
-        double sy = refH > 0 ? (double)ClientSize.Height / refH : 1;
-        int left = (int)Math.Round(zone.XPx * sx), top = (int)Math.Round(zone.YPx * sy);
-        return Rectangle.FromLTRB(left, top,
-            (int)Math.Round((zone.XPx + zone.WPx) * sx), (int)Math.Round((zone.YPx + zone.HPx) * sy));
+        using var toWindow = CanvasToWindow();
+        var corners = new[] { new PointF(zone.XPx, zone.YPx), new PointF(zone.XPx + zone.WPx, zone.YPx + zone.HPx) };
+        toWindow.TransformPoints(corners);
+        return Rectangle.FromLTRB(
+            (int)Math.Round(Math.Min(corners[0].X, corners[1].X)), (int)Math.Round(Math.Min(corners[0].Y, corners[1].Y)),
+            (int)Math.Round(Math.Max(corners[0].X, corners[1].X)), (int)Math.Round(Math.Max(corners[0].Y, corners[1].Y)));
+    }
+
+    /// <summary>From the plan's zone coordinates to this window: the viewport's rectangle of the
+    /// layout canvas (zones are relative to the viewport when the layout has no canvas), turned
+    /// clockwise by the plan's rotation and scaled to the window. The zone rectangles, the painting
+    /// and the browsers' bounds all go through it, so they always agree.</summary>
+    private Matrix CanvasToWindow()
+    {
+        var viewport = _plan.Viewport;
+        float w = Math.Max(1, viewport.WPx), h = Math.Max(1, viewport.HPx);
+        var toWindow = new Matrix();
+        if (_plan.LayoutCanvas is { WPx: > 0, HPx: > 0 })
+        {
+            toWindow.Translate(-viewport.XPx, -viewport.YPx, MatrixOrder.Append);
+        }
+        // Turned about the picture's origin, then moved back so the picture starts at (0, 0) again.
+        toWindow.Rotate(_plan.RotationDeg, MatrixOrder.Append);
+        var (dx, dy) = _plan.RotationDeg switch { 90 => (h, 0f), 180 => (w, h), 270 => (0f, w), _ => (0f, 0f) };
+        toWindow.Translate(dx, dy, MatrixOrder.Append);
+        bool quarter = _plan.RotationDeg is 90 or 270;
+        toWindow.Scale(ClientSize.Width / (quarter ? h : w), ClientSize.Height / (quarter ? w : h), MatrixOrder.Append);
+        return toWindow;
     }
 
     protected override void OnResize(EventArgs e)
@@ -342,15 +365,21 @@ public sealed class OutputWindow : Form
                 continue;
             }
             var state = g.Save();
-            g.SetClip(rect);
+            // Drawn in the plan's coordinates, so an image or a forecast turns with the picture.
+            using (var toWindow = CanvasToWindow())
+            {
+                g.Transform = toWindow;
+            }
+            var area = new Rectangle(zone.Zone.XPx, zone.Zone.YPx, zone.Zone.WPx, zone.Zone.HPx);
+            g.SetClip(area);
             if (zone.Image is { } image)
             {
-                g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                g.DrawImage(image, Fit(zone.Zone.Fit, image.Size, rect));
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                g.DrawImage(image, Fit(zone.Zone.Fit, image.Size, area));
             }
             else if (entry.Weather is { } weather)
             {
-                WeatherRuntime.Painter?.Paint(g, rect, weather);
+                WeatherRuntime.Painter?.Paint(g, area, weather);
             }
             g.Restore(state);
         }

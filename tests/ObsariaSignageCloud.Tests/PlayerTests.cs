@@ -89,6 +89,62 @@ public sealed class PlayerTests : IDisposable
         window.Close();
     }
 
+    /// <summary>A cached PNG of one colour, named by <paramref name="hash"/> in <paramref name="cache"/>.</summary>
+    private static PlaylistAsset Solid(AssetCache cache, string hash, Color color)
+    {
+        using (var bitmap = new Bitmap(100, 100))
+        {
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(color);
+            }
+            bitmap.Save(cache.PathFor(hash), System.Drawing.Imaging.ImageFormat.Png);
+        }
+        return new PlaylistAsset(hash, new FileInfo(cache.PathFor(hash)).Length, "image/png");
+    }
+
+    [Fact]
+    public void An_output_window_shows_its_viewport_of_the_layout_canvas_turned_by_the_plan()
+    {
+        var output = Screen0();
+        int w = output.WidthPx, h = output.HeightPx;
+        var cache = new AssetCache(_dir);
+        var left = Solid(cache, new string('b', 64), Color.Blue);
+        var right = Solid(cache, new string('c', 64), Color.Red);
+        PlaylistEntry Entry(string id, string zone, PlaylistAsset asset) =>
+            new(id, "image", 50, new PlaylistAttribution(zone, "cmp_1"), asset);
+        var entries = new[] { Entry("left", "zl", left), Entry("right", "zr", right) };
+        var sink = new Sink();
+        using var windows = new OutputWindowManager(_log, new WindowsOutputInventory(null)) { ProofOfPlay = sink };
+        Color At(double x, double y)
+        {
+            var window = Application.OpenForms.OfType<OutputWindow>().Single();
+            window.Refresh();
+            using var shot = new Bitmap(window.ClientSize.Width, window.ClientSize.Height);
+            window.DrawToBitmap(shot, new Rectangle(Point.Empty, shot.Size));
+            return shot.GetPixel((int)(x * (shot.Width - 1)), (int)(y * (shot.Height - 1)));
+        }
+
+        // Spanned: this output shows the right half of a canvas two screens wide.
+        var spanned = new RenderPlan(output.OutputKey, "scr_1", new Viewport(w, 0, w, h), 0, "W", "cmp_1", false,
+            new CanvasSize(2 * w, h), new[]
+            {
+                new ZonePlan("zl", 0, 0, w, h, 0, "left", "image", "fill"),
+                new ZonePlan("zr", w, 0, w, h, 0, "right", "image", "fill"),
+            });
+        Assert.True(windows.Apply(new ScheduleSnapshot("etag-1", "pub_1", new[] { spanned }, entries, cache)));
+        Assert.True(PumpUntil(() => sink.Plays.Count >= 3), "no play reported");
+        Assert.All(sink.Plays, p => Assert.Equal("right", p.EntryId));
+        Assert.All(new[] { At(0.02, 0.02), At(0.5, 0.5), At(0.98, 0.98) }, c => Assert.Equal(Color.Red.ToArgb(), c.ToArgb()));
+
+        // Turned 90° clockwise: the top quarter of a portrait picture lands on the window's right quarter.
+        var turned = new RenderPlan(output.OutputKey, "scr_1", new Viewport(0, 0, h, w), 90, "P", "cmp_1", false,
+            new CanvasSize(h, w), new[] { new ZonePlan("zr", 0, 0, h, w / 4, 0, "top", "image", "fill") });
+        windows.Apply(new ScheduleSnapshot("etag-2", "pub_1", new[] { turned }, entries, cache));
+        Assert.Equal(Color.Red.ToArgb(), At(0.9, 0.5).ToArgb());
+        Assert.Equal(Color.Black.ToArgb(), At(0.6, 0.5).ToArgb());
+    }
+
     [Fact]
     public void A_failed_web_item_is_skipped_at_once_and_never_reported()
     {
