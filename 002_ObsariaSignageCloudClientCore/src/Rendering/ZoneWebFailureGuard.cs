@@ -38,8 +38,8 @@ public sealed class ZoneWebFailureGuard
         var count = _failures.GetValueOrDefault(zoneId) + 1;
         _failures[zoneId] = count;
         // With threshold 3, failures one and two leave the zone enabled and the third parks it; a
-        // creation failure parks it on the first.
-        var disable = createFailed || count >= MaxConsecutiveFailures;
+        // creation failure parks it on the first, and a parked zone stays parked whatever its count.
+        var disable = createFailed || count >= MaxConsecutiveFailures || _disabled.Contains(zoneId);
         if (disable)
         {
             _disabled.Add(zoneId);
