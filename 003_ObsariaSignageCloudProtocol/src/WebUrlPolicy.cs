@@ -55,9 +55,8 @@ public static class WebUrlPolicy
         // Three accepted shapes: a channel live stream, a playlist, or a single 11-char video id.
         if (target == "live_stream") return IsYouTubeChannelQuery(uri.Query);
         if (target == "videoseries") return IsYouTubePlaylistQuery(uri.Query);
-        // A single video must not carry a query; a URL with any query string is not checked
-        // further and is accepted on path shape alone.
-        return target.Length == 11 && target.All(c => char.IsAsciiLetterOrDigit(c) || c == '-' || c == '_');
+        // A single video must not carry a query.
+        return uri.Query.Length == 0 && target.Length == 11 && target.All(c => char.IsAsciiLetterOrDigit(c) || c == '-' || c == '_');
     }
 
     /// <summary>A playlist id: 12 to 42 characters starting with "PL", ASCII letters, digits,
