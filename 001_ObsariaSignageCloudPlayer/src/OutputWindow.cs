@@ -248,9 +248,12 @@ public sealed class OutputWindow : Form
     {
         if (!_hosts.TryGetValue(zone.Zone.Id, out var host))
         {
-            // One zone's failed browser start must not stop its siblings' browsers.
-            host = new WebZoneHost(this, _output.OutputKey + "-" + zone.Zone.Id, _log.Warn,
-                () => OnWebFailed(zone), createFailureIsGlobal: false);
+            // One zone's failed browser start must not stop its siblings' browsers. The host outlives
+            // a schedule change, so a failure goes to the zone's run of the moment, not the first one.
+            var zoneId = zone.Zone.Id;
+            host = new WebZoneHost(this, _output.OutputKey + "-" + zoneId, _log.Warn,
+                () => { if (_zones.Find(z => z.Zone.Id == zoneId) is { } run) OnWebFailed(run); },
+                createFailureIsGlobal: false);
             _hosts[zone.Zone.Id] = host;
         }
         return host;

@@ -113,7 +113,7 @@ public sealed class TestPatternForm : Form
             g.DrawLine(pen, r.Right, r.Top, r.Left, r.Bottom);
         }
 
-        var centred = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var centred = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         g.DrawString(_placement.Code, _codeFont, ink, Rect(_placement.CodeBox), centred);
         g.DrawString(_placement.Label, _labelFont, ink, Rect(_placement.LabelBox), centred);
         foreach (var seam in _placement.SeamTokens)

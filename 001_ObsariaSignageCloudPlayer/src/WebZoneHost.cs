@@ -32,6 +32,8 @@ internal sealed class WebZoneHost : IDisposable
     /// awaiting the runtime; _loaded is reset per item and set only by a successful navigation.
     /// </summary>
     private bool _creating, _loaded;
+    /// <summary>The id of the item's own navigation, the one whose completion decides the item.</summary>
+    private ulong _navigation;
     private DateTime _createdAt = DateTime.UtcNow;
     private int _itemsSinceCreate;
     private bool _disposed;
@@ -163,6 +165,7 @@ internal sealed class WebZoneHost : IDisposable
 
     private async Task CreateAsync(System.Drawing.Rectangle bounds)
     {
+        Microsoft.Web.WebView2.WinForms.WebView2? view = null;
         try
         {
             // Each key gets its own user data folder, so zones do not share cookies or storage.
@@ -178,7 +181,7 @@ internal sealed class WebZoneHost : IDisposable
             var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
                 null, WebRuntime.FolderFor(_key), options);
 
-            var view = new Microsoft.Web.WebView2.WinForms.WebView2
+            view = new Microsoft.Web.WebView2.WinForms.WebView2
             {
                 Bounds = bounds,
                 Visible = false,
@@ -208,6 +211,8 @@ internal sealed class WebZoneHost : IDisposable
             else CreateFailed = true;
             if (!_createFailureIsGlobal)
                 _log($"web: could not start the browser control for {_key} ({ex.GetType().Name}); this zone skips web items.");
+            // A control that failed before it was published is still in the parent: drop it too.
+            _view ??= view;
             DisposeView();
             _onFailed();
         }
@@ -308,6 +313,7 @@ internal sealed class WebZoneHost : IDisposable
             if (e.Uri == "about:blank") return;
             if (_itemUrl is null || !WebGuards.TopNavigationAllowed(_itemUrl, e.Uri))
             { e.Cancel = true; _log("web: blocked a cross-origin navigation."); }
+            else _navigation = e.NavigationId;
         };
         core.FrameNavigationStarting += (_, e) =>
         {
@@ -358,6 +364,9 @@ internal sealed class WebZoneHost : IDisposable
         core.ScriptDialogOpening += (_, e) => e.GetDeferral().Complete();
         core.NavigationCompleted += (_, e) =>
         {
+            // Only the item's own navigation decides it: the blank page Hide starts may complete
+            // after the next item was presented.
+            if (e.NavigationId != _navigation) return;
             // _loaded also makes any later failure event for this item a no-op.
             if (e.IsSuccess) { _loaded = true; _timeout.Stop(); return; }
 

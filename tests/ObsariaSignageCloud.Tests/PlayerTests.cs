@@ -160,6 +160,8 @@ public sealed class PlayerTests : IDisposable
         using var window = new OutputWindow(plan, output, _log);
         window.Show();
         window.Apply(plan, output, entries, "etag-1", sink);
+        // The zone's browser outlives a new schedule; its failures still skip the item.
+        window.Apply(plan, output, entries, "etag-2", sink);
 
         Assert.True(PumpUntil(() => sink.Plays.Count >= 4), "the zone stayed on its failed item");
         Assert.All(sink.Plays, p => Assert.Equal("img", p.EntryId));
