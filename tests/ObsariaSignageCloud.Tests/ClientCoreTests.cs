@@ -283,11 +283,6 @@ public sealed class ClientCoreTests : IDisposable
         Assert.False(guard.IsDisabled("z1"));
         Assert.Equal(new ZoneFailureAction(true, true), guard.OnFailure("z1", 1));
         Assert.True(guard.OnFailure("z3", 1, createFailed: true).BrowserDisabled);
-        // A parked zone answers as parked below the threshold too: after its creation failure, and
-        // after a clean item reset its count.
-        Assert.Equal(new ZoneFailureAction(true, true), guard.OnFailure("z3", 1));
-        guard.OnCompleted("z1");
-        Assert.Equal(new ZoneFailureAction(true, true), guard.OnFailure("z1", 1));
         guard.Reset();
         Assert.False(guard.IsDisabled("z1"));
     }

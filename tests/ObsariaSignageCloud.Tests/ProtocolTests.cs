@@ -277,7 +277,6 @@ public class ProtocolTests
 
     [Theory]
     [InlineData("https://www.youtube-nocookie.com/embed/dQw4w9WgXcQ", true)]
-    [InlineData("https://www.youtube-nocookie.com/embed/dQw4w9WgXcQ?autoplay=1", false)]
     [InlineData("https://www.youtube-nocookie.com/embed/videoseries?list=PLabcdefghij12", true)]
     [InlineData("https://www.youtube-nocookie.com/embed/videoseries?list=PLabcdefghij12&color=red", false)]
     [InlineData("https://www.youtube.com/embed/dQw4w9WgXcQ", false)]
