@@ -1,5 +1,5 @@
-// A plain stand-in for the Obsaria signage cloud, which cannot be had here: just enough of PLAN
-// section 3 for the player to enrol, fetch its schedule and assets, send heartbeats and proof of
+// A plain stand-in for the Obsaria signage cloud, which cannot be had here: just enough of its
+// protocol for the player to enrol, fetch its schedule and assets, send heartbeats and proof of
 // play and take commands, plus the operator's portal as /stub/... routes. It listens on 127.0.0.1
 // only, keeps no accounts, and keeps its state in memory except its keys, the devices it claimed
 // and the last schedule body (in --data, so a restart keeps working).

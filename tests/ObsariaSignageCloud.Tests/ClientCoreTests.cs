@@ -60,7 +60,7 @@ public sealed class ClientCoreTests : IDisposable
 
     private static readonly string AssetHash = new('d', 64);
 
-    /// <summary>A 1.1 schedule body as PLAN section 3 gives it.</summary>
+    /// <summary>A 1.1 schedule body.</summary>
     private static JsonObject Schedule11() => (JsonObject)JsonNode.Parse("""
         {"schema_version":"1.1","publish_id":"pub-7",
          "group":{"group_id":"g1","output_mode":"spanned","canvas":{"w_px":3840,"h_px":1080},"geometry_hash":"gh"},

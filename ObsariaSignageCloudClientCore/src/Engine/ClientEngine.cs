@@ -6,7 +6,7 @@ using Obsaria.Signage.Cloud.Protocol;
 namespace Obsaria.Signage.Cloud.ClientCore;
 
 /// <summary>
-/// The player's connection to its cloud (PLAN section 4): the terms gate, then the identity (the
+/// The player's connection to its cloud: the terms gate, then the identity (the
 /// kept claimed record verified again, else enrolment), the kept schedule played at once, then
 /// the run loop: heartbeats with commands, schedule fetches with their assets, and proof of play.
 /// It runs on its own task from <see cref="Start"/> until <see cref="Dispose"/>, and tells the
@@ -157,7 +157,7 @@ public sealed class ClientEngine : IOutputProofOfPlaySink, IDisposable
     }
 
     /// <summary>
-    /// Enrolment (PLAN section 3): a signed request with a fresh nonce, then a status poll every
+    /// Enrolment: a signed request with a fresh nonce, then a status poll every
     /// EnrollPollSeconds until the screen is claimed. A claim is kept only once it verifies with
     /// this enrolment's nonce; a refused claim starts a new enrolment.
     /// </summary>
@@ -354,7 +354,7 @@ public sealed class ClientEngine : IOutputProofOfPlaySink, IDisposable
         Raise(ScheduleChanged is { } handlers ? () => handlers(snapshot) : null);
     }
 
-    /// <summary>Sends a heartbeat (PLAN section 3); once accepted, marks the sent report and
+    /// <summary>Sends a heartbeat; once accepted, marks the sent report and
     /// results delivered, raises <see cref="HeartbeatAccepted"/> and takes the answer's commands.
     /// Returns the schedule etag the cloud names.</summary>
     private async Task<string?> HeartbeatAsync(Keyset keyset, IKeySigner signer, CancellationToken ct)

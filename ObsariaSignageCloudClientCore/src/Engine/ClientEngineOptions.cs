@@ -1,7 +1,7 @@
 namespace Obsaria.Signage.Cloud.ClientCore;
 
 /// <summary>
-/// What the engine is built with (PLAN section 4). Intervals are in seconds; a null
+/// What the engine is built with. Intervals are in seconds; a null
 /// <see cref="HttpHandler"/> is the default handler, a null <see cref="Clock"/> the system clock,
 /// and null <see cref="AllowedScheduleMinors"/> allows schedule bodies 1.0 and 1.1.
 /// </summary>
