@@ -145,7 +145,7 @@ public sealed class OutputWindowManager : IDisposable
         if (!result.AnyRendered)
         {
             ClearPatterns();
-            return new CommandResult("failed", result.ToJson());
+            return new CommandResult(CommandResult.FailedStatus, result.ToJson());
         }
 
         foreach (var render in result.Rendered)

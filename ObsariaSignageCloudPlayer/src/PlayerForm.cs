@@ -29,7 +29,7 @@ public sealed class PlayerForm : Form
     private readonly OutputWindowManager _windows;
     private readonly UpdateCommandHandler _commands;
     private readonly Action _relaunch;
-    private readonly string _state;
+    private readonly string _stateDir;
     /// <summary>Cancelled when the window closes, so a running update stops with it.</summary>
     private readonly CancellationTokenSource _closing = new();
 
@@ -56,7 +56,7 @@ public sealed class PlayerForm : Form
     private int _qrMaxSide;
 
     public PlayerForm(ClientEngine engine, RollingLogger logger, string server, OutputWindowManager windows,
-        UpdateCommandHandler commands, Action relaunch, string state)
+        UpdateCommandHandler commands, Action relaunch, string stateDir)
     {
         _engine = engine ?? throw new ArgumentNullException(nameof(engine));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
@@ -64,7 +64,7 @@ public sealed class PlayerForm : Form
         _windows = windows ?? throw new ArgumentNullException(nameof(windows));
         _commands = commands ?? throw new ArgumentNullException(nameof(commands));
         _relaunch = relaunch ?? throw new ArgumentNullException(nameof(relaunch));
-        _state = state ?? throw new ArgumentNullException(nameof(state));
+        _stateDir = stateDir ?? throw new ArgumentNullException(nameof(stateDir));
 
         Text = "Obsaria Digital Signage Client";
         StartPosition = FormStartPosition.CenterScreen;
@@ -384,7 +384,7 @@ public sealed class PlayerForm : Form
             DrawText(g, TermsOfUse.SaveFailedMessage, _body, Warning, y + 8, width);
         }
 
-        string footer = "Server: " + _server + "    State folder: " + _state;
+        string footer = "Server: " + _server + "    State folder: " + _stateDir;
         var footerSize = g.MeasureString(footer, _small, width);
         DrawText(g, footer, _small, Muted, ClientSize.Height - Edge / 2f - footerSize.Height, width);
     }

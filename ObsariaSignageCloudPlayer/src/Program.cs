@@ -68,9 +68,9 @@ internal static class Program
         // directory instead.
         var applier = new UpdateApplier(updateFs, updateWork, expectedExe ?? "", version, null,
             installWritable ? null : Path.Combine(updatesDir, "staging"));
-        var revocations = new RevocationStore(updateFs, releaseKey, Path.Combine(updateWork, "revocation.json"),
+        var revocations = new RevocationStore(updateFs, releaseKey, Path.Combine(updateWork, RevocationStore.FileName),
             // The updater's own revocation record is consulted as well.
-            new[] { Path.Combine(UpdaterPaths.StateDir(), "revocation.json") });
+            new[] { Path.Combine(UpdaterPaths.StateDir(), RevocationStore.FileName) });
         // Every apply is checked against the revocation records first.
         applier.ApplyGuard = revocations.RefusalFor;
         var handoff = new UpdateHandoff(updateFs, updatesDir, UpdaterPaths.PendingRequest(), null, revocations);
@@ -127,7 +127,7 @@ internal static class Program
         PlayerForm form = null;
 
         // The engine asks the player form for the terms decision; the form must exist by then.
-        var termsPromptGuard = new Func<CancellationToken, Task<bool>>(ct =>
+        var termsPrompt = new Func<CancellationToken, Task<bool>>(ct =>
             form?.AskForTermsAsync(ct) ?? throw new InvalidOperationException(
                 "terms prompt called before the player form exists"));
         using var engine = new ClientEngine(new ClientEngineOptions(
@@ -148,7 +148,7 @@ internal static class Program
             15,
             900,
             null,
-            termsPromptGuard,
+            termsPrompt,
             logger.Warn,
             null));
         windows.ProofOfPlay = engine;

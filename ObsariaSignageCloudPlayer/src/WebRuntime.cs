@@ -12,7 +12,6 @@ namespace Obsaria.Signage.Cloud.Player;
 /// </summary>
 internal static class WebRuntime
 {
-    private const string MinimumRuntime = "120.0.0.0";
 
     private static string? _version;
     private static bool _checked;
@@ -70,9 +69,9 @@ internal static class WebRuntime
                 }
                 // A too-old version is logged here but still stored. The decision to skip is made
                 // below.
-                if (_version is not null && !WebGuards.RuntimeSufficient(_version, MinimumRuntime))
+                if (_version is not null && !WebGuards.RuntimeSufficient(_version, WebGuards.MinimumRuntimeVersion))
                 {
-                    _log("web: WebView2 runtime " + _version + " is older than " + MinimumRuntime + "; web items will be skipped.");
+                    _log("web: WebView2 runtime " + _version + " is older than " + WebGuards.MinimumRuntimeVersion + "; web items will be skipped.");
                 }
             }
             // This is evaluated on every call, so a later MarkCreateFailed takes effect after the

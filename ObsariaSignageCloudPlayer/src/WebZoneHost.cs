@@ -1,13 +1,9 @@
-using Obsaria.Signage.Cloud.ClientCore.Repositories;
-using Obsaria.Signage.Cloud.ClientCore.Services;
 using Obsaria.Signage.Cloud.ClientCore.Web;
-using Obsaria.Signage.Cloud.ClientCore.Rendering;
 using Obsaria.Signage.Cloud.Protocol;
-using Obsaria.Signage.Cloud.Player;
 
 namespace Obsaria.Signage.Cloud.Player;
 
-/// <summary>Windows WebView2 control for one W3-T7 display output.</summary>
+/// <summary>Windows WebView2 control for one display output.</summary>
 internal sealed class WebZoneHost : IDisposable
 {
     private readonly System.Windows.Forms.Control _parent;
@@ -18,7 +14,7 @@ internal sealed class WebZoneHost : IDisposable
     /// A page that has not reported a successful load within 20 seconds is skipped; the tick
     /// handler ignores pages that already loaded.
     /// </summary>
-    private readonly System.Windows.Forms.Timer _timeout = new() { Interval = 20_000 };
+    private readonly System.Windows.Forms.Timer _timeout = new() { Interval = WebGuards.NavigationTimeoutMs };
     /// <summary>
     /// Patterns already registered on the current control, so each filter is added once; cleared
     /// whenever the control is disposed, since a new control starts with no filters.
@@ -33,7 +29,7 @@ internal sealed class WebZoneHost : IDisposable
     /// </summary>
     private bool _creating, _loaded;
     /// <summary>The id of the item's own navigation, the one whose completion decides the item.</summary>
-    private ulong _navigation;
+    private ulong _navigationId;
     private DateTime _createdAt = DateTime.UtcNow;
     private int _itemsSinceCreate;
     private bool _disposed;
@@ -272,7 +268,7 @@ internal sealed class WebZoneHost : IDisposable
     {
         Add(WebGuards.FrameOrigin + "/*");
         if (WebUrlPolicy.IsAllowed(itemUrl, out var itemUri) && itemUri is not null)
-            Add(WebUrlPolicy.OriginOf(itemUri) + "/widgets/*");
+            Add(WebUrlPolicy.OriginOf(itemUri) + WidgetAssets.PathPrefix + "*");
 
         void Add(string pattern)
         {
@@ -313,7 +309,7 @@ internal sealed class WebZoneHost : IDisposable
             if (e.Uri == "about:blank") return;
             if (_itemUrl is null || !WebGuards.TopNavigationAllowed(_itemUrl, e.Uri))
             { e.Cancel = true; _log("web: blocked a cross-origin navigation."); }
-            else _navigation = e.NavigationId;
+            else _navigationId = e.NavigationId;
         };
         core.FrameNavigationStarting += (_, e) =>
         {
@@ -366,7 +362,7 @@ internal sealed class WebZoneHost : IDisposable
         {
             // Only the item's own navigation decides it: the blank page Hide starts may complete
             // after the next item was presented.
-            if (e.NavigationId != _navigation) return;
+            if (e.NavigationId != _navigationId) return;
             // _loaded also makes any later failure event for this item a no-op.
             if (e.IsSuccess) { _loaded = true; _timeout.Stop(); return; }
 

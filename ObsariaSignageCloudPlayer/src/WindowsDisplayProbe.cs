@@ -107,12 +107,12 @@ public sealed partial class WindowsDisplayProbe : IOutputProbe
         if (string.IsNullOrEmpty(monitorDevicePath)) return null;
         // A path of the form \\?\DISPLAY#model#instance#{guid} splits into the class, model and
         // instance parts; items 1 and 2 name the Enum subkey.
-        var key = monitorDevicePath.TrimStart('\\', '?', '.').Split('#');
-        if (key.Length < 3) return null;
-        var path = $@"SYSTEM\CurrentControlSet\Enum\DISPLAY\{key[1]}\{key[2]}\Device Parameters";
-        using var instance = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path);
+        var parts = monitorDevicePath.TrimStart('\\', '?', '.').Split('#');
+        if (parts.Length < 3) return null;
+        var path = $@"SYSTEM\CurrentControlSet\Enum\DISPLAY\{parts[1]}\{parts[2]}\Device Parameters";
+        using var parameters = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path);
         // A missing key or a value that is not binary yields null instead of throwing.
-        return instance?.GetValue("EDID") as byte[];
+        return parameters?.GetValue("EDID") as byte[];
     }
 
     private static DisplayConfigDeviceInfoHeader Header(uint type, int size, Luid adapterId, uint id)
