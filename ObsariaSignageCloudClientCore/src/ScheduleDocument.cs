@@ -61,20 +61,20 @@ public static class ScheduleDocument
         {
             foreach (var n in oa)
             {
-                var out0 = (JsonObject)n!;
-                var vp = ReadViewport((JsonObject)out0["viewport"]!);
-                string? layoutId = (string?)out0["layout_id"];
+                var output = (JsonObject)n!;
+                var vp = ReadViewport((JsonObject)output["viewport"]!);
+                string? layoutId = (string?)output["layout_id"];
                 // An unknown layout_id is not an error: the plan keeps the id but gets no canvas
                 // and no zones.
                 JsonObject? layout = layoutId is not null && layouts.TryGetValue(layoutId, out var l) ? l : null;
                 // Zone coordinates resolve against the LAYOUT's canvas.
-                CanvasSize? layoutCanvas = layout?["canvas"] is JsonObject c0 ? ReadCanvas(c0) : null;
+                CanvasSize? layoutCanvas = layout?["canvas"] is JsonObject canvas ? ReadCanvas(canvas) : null;
                 // rotation_deg defaults to 0, and mute is true only when the server sends a
                 // literal true; null or absent means unmuted.
                 plans.Add(new RenderPlan(
-                    (string)out0["output_key"]!, (string)out0["screen_id"]!, vp,
-                    OptInt(out0, "rotation_deg") ?? 0, layoutId,
-                    (string?)out0["campaign_id"], (bool?)out0["mute"] == true, layoutCanvas,
+                    (string)output["output_key"]!, (string)output["screen_id"]!, vp,
+                    OptInt(output, "rotation_deg") ?? 0, layoutId,
+                    (string?)output["campaign_id"], (bool?)output["mute"] == true, layoutCanvas,
                     ReadZones(layout, layoutCanvas, vp)));
             }
         }

@@ -17,10 +17,10 @@ public static class WindowsPlayerImage
     /// expectedVersion: the offered version. Null = launchable MAGIC+VERSION pass.</summary>
     public static string? RefusalFor(byte[]? prefix, string? productVersion, string expectedVersion)
     {
-        string? image = ImageRefusal(prefix);
-        if (image is not null)
+        string? imageRefusal = ImageRefusal(prefix);
+        if (imageRefusal is not null)
         {
-            return image;
+            return imageRefusal;
         }
         return VersionRefusal(productVersion, expectedVersion);
     }
@@ -30,18 +30,18 @@ public static class WindowsPlayerImage
     public static string? FolderRefusalFor(byte[]? exePrefix, string? exeProductVersion, byte[]? dllPrefix, string expectedVersion)
     {
         // A folder with NO player exe is refused as not a PE too.
-        string? exe = ImageRefusal(exePrefix);
+        string? exeRefusal = ImageRefusal(exePrefix);
         // A dll-less style exe that is PE but not managed is accepted, since the managed check
         // applies to the dll; any other exe refusal ends the check.
-        if (exe is not null and not NotManaged)
+        if (exeRefusal is not null and not NotManaged)
         {
-            return exe;
+            return exeRefusal;
         }
-        string? dll = ImageRefusal(dllPrefix);
-        if (dll is not null)
+        string? dllRefusal = ImageRefusal(dllPrefix);
+        if (dllRefusal is not null)
         {
             // Every dll failure other than not-a-PE is reported as not-managed.
-            return dll == NotPe ? NotPe : NotManaged;
+            return dllRefusal == NotPe ? NotPe : NotManaged;
         }
         return VersionRefusal(exeProductVersion, expectedVersion);
     }

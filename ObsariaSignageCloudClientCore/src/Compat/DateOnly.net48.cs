@@ -11,7 +11,7 @@ public readonly record struct DateOnly(int Year, int Month, int Day)
 {
     public DayOfWeek DayOfWeek => ToDateTime().DayOfWeek;
 
-    public DateTime ToDateTime() => new(Year, Month, Day);
+    private DateTime ToDateTime() => new(Year, Month, Day);
 
     public static bool TryParseExact(string? s, string format, IFormatProvider? provider, DateTimeStyles style, out DateOnly date)
     {

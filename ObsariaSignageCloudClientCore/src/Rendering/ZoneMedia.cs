@@ -64,10 +64,10 @@ public static class ZoneMedia
         // Only zones with at least one browser-needing entry attributed to them enter the ranking;
         // entries with no attribution are never counted.
         var order = zones
-            .Select((z, i) => (Zone: z, i))
+            .Select((z, i) => (Zone: z, Index: i))
             .Where(x => entries.Any(e => NeedsBrowser(e) && e.Attribution?.ZoneId == x.Zone.Id))
             .OrderByDescending(x => (long)Math.Max(0, x.Zone.WPx) * Math.Max(0, x.Zone.HPx))
-            .ThenBy(x => x.i)
+            .ThenBy(x => x.Index)
             .Select(x => x.Zone.Id)
             .Distinct(StringComparer.Ordinal)
             .ToList();

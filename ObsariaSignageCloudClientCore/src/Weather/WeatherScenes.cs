@@ -42,7 +42,7 @@ public static class WeatherScenes
         var strip = style switch
         {
             WeatherStyle.Daily => data.Daily.Select(d => new Cell(DayName(d.Date, data.LocalNow), d.Condition, true, Deg(d.High), Deg(d.Low))).ToList(),
-            WeatherStyle.Hourly => data.Hourly.Select(x => new Cell(x.Time.ToString("HH:mm", Inv), x.Condition, x.IsDay, Deg(x.Temperature), null)).ToList(),
+            WeatherStyle.Hourly => data.Hourly.Select(hour => new Cell(hour.Time.ToString("HH:mm", Inv), hour.Condition, hour.IsDay, Deg(hour.Temperature), null)).ToList(),
             _ => new List<Cell>(),
         };
         var topH = strip.Count > 0 ? h * 0.58f : h;
