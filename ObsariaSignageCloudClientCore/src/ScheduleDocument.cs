@@ -20,7 +20,7 @@ public static class ScheduleDocument
         ArgumentNullException.ThrowIfNull(allowedMinors);
 
         // The declared schedule version; never sniffed from the body's shape.
-        string minor = MessageLimits.DeclaredScheduleVersion(body);
+        string minor = MessageLimits.DeclaredSchemaVersion(body);
         // The allow-list check comes first, so a version that is not pinned throws even when it is
         // 1.1.
         if (!allowedMinors.Contains(minor))

@@ -86,20 +86,20 @@ public sealed class InMemoryReplayCache : IReplayCache
     {
         // ToList takes a snapshot first, because removing entries from a Dictionary while
         // enumerating it throws.
-        foreach (var key in _seen.Where(kv => kv.Value < now).ToList())
+        foreach (var expired in _seen.Where(kv => kv.Value < now).ToList())
         {
-            _seen.Remove(key.Key);
+            _seen.Remove(expired.Key);
             // Dropping a key's counter when it reaches zero stops _perKey from growing with every
             // key id ever seen.
-            if (_perKey.TryGetValue(key.Key.KeyId, out var count))
+            if (_perKey.TryGetValue(expired.Key.KeyId, out var count))
             {
                 if (count <= 1)
                 {
-                    _perKey.Remove(key.Key.KeyId);
+                    _perKey.Remove(expired.Key.KeyId);
                 }
                 else
                 {
-                    _perKey[key.Key.KeyId] = count - 1;
+                    _perKey[expired.Key.KeyId] = count - 1;
                 }
             }
         }

@@ -9,7 +9,7 @@ namespace Obsaria.Signage.Cloud.Protocol;
 public static class MessageLimits
 {
     /// <summary>The minor assumed when a body declares no <c>schema_version</c>.</summary>
-    public const string DefaultScheduleVersion = "1.0";
+    public const string DefaultSchemaVersion = "1.0";
 
     /// <summary>
     /// Enrolment exchanges are capped as whole messages; they are not envelope types and have no
@@ -105,9 +105,8 @@ public static class MessageLimits
     /// transport errors.</summary>
     public static string CommandSchema(string minor)
     {
-        // A null minor falls back to "1.0", the same default DeclaredScheduleVersion returns, even
-        // though the constant is named for schedules.
-        if (!CommandSchemas.TryGetValue(minor ?? DefaultScheduleVersion, out string? schema))
+        // A null minor falls back to "1.0", the same default DeclaredSchemaVersion returns.
+        if (!CommandSchemas.TryGetValue(minor ?? DefaultSchemaVersion, out string? schema))
         {
             throw new ProtocolException("unknown_command_minor");
         }
@@ -120,7 +119,7 @@ public static class MessageLimits
     {
         // Only minors listed in ScheduleSchemas are accepted; for example, "1.2" throws rather
         // than validating against the 1.1 schema.
-        if (!ScheduleSchemas.TryGetValue(scheduleVersion ?? DefaultScheduleVersion, out string? schema))
+        if (!ScheduleSchemas.TryGetValue(scheduleVersion ?? DefaultSchemaVersion, out string? schema))
         {
             throw new ProtocolException("unknown_schedule_minor");
         }
@@ -129,7 +128,7 @@ public static class MessageLimits
 
     /// <summary>A body's declared minor tag: its string <c>schema_version</c> member, when
     /// present (both minor-tagged bodies), else the 1.0 default.</summary>
-    public static string DeclaredScheduleVersion(JsonNode? body)
+    public static string DeclaredSchemaVersion(JsonNode? body)
     {
         // A missing, non-string or null schema_version all yield the default, so a numeric 1.1 is
         // read as "1.0".
@@ -138,7 +137,7 @@ public static class MessageLimits
         {
             return minor;
         }
-        return DefaultScheduleVersion;
+        return DefaultSchemaVersion;
     }
 
     /// <summary>The body schema of an envelope by type and body: a known-but-unknown-minor
@@ -152,11 +151,11 @@ public static class MessageLimits
         {
             // Schedule and command bodies choose their schema by declared minor; the other types
             // use one fixed schema.
-            return ScheduleSchema(DeclaredScheduleVersion(body));
+            return ScheduleSchema(DeclaredSchemaVersion(body));
         }
         if (string.Equals(type, "command", StringComparison.Ordinal))
         {
-            return CommandSchema(DeclaredScheduleVersion(body));
+            return CommandSchema(DeclaredSchemaVersion(body));
         }
         return baseSchema;
     }

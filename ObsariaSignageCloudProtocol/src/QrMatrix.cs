@@ -423,8 +423,7 @@ public static class QrMatrix
                     {
                         continue;
                     }
-                    bool bit = FetchBit();
-                    m[y, x] = bit ^ MaskAt(mask, x, y);
+                    m[y, x] = FetchBit() ^ MaskAt(mask, x, y);
                 }
             }
             upward = !upward;

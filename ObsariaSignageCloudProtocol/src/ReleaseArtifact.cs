@@ -35,24 +35,24 @@ public static class ReleaseArtifact
             return false;
         }
 
-        string t = downloadUrl.Trim();
-        if (Uri.TryCreate(t, UriKind.Absolute, out var uri)
+        string path = downloadUrl.Trim();
+        if (Uri.TryCreate(path, UriKind.Absolute, out var uri)
             && uri.Scheme is "https" or "http")
         {
-            t = uri.AbsolutePath;
+            path = uri.AbsolutePath;
         }
         else
         {
             // For relative or other-scheme values, everything from the first '?' or '#' onward is
             // cut before matching.
-            int q = t.IndexOfAny(['?', '#']);
+            int q = path.IndexOfAny(['?', '#']);
             if (q >= 0)
             {
-                t = t[..q];
+                path = path[..q];
             }
         }
 
-        return t.EndsWith(suffix, StringComparison.OrdinalIgnoreCase);
+        return path.EndsWith(suffix, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Whether the release platform is a Windows desktop platform

@@ -32,7 +32,7 @@ public static class ReleaseManifest
         ArgumentException.ThrowIfNullOrWhiteSpace(sha256);
         var payload = new JsonObject
         {
-            ["product"] = "obsaria-signage-player",
+            ["product"] = RevocationNotice.ProductName,
             ["version"] = version,
             ["download_url"] = downloadUrl,
             ["sha256"] = sha256,

@@ -86,7 +86,7 @@ public sealed record RevocationNotice(int Serial, string MinVersion, IReadOnlyLi
         {
             return false;
         }
-        if (!TryDecodeAny(revocationBase64Url, MaxCanonicalBytes, out var canonical))
+        if (!TryDecodeBase64Url(revocationBase64Url, MaxCanonicalBytes, out var canonical))
         {
             return false;
         }
@@ -102,7 +102,7 @@ public sealed record RevocationNotice(int Serial, string MinVersion, IReadOnlyLi
     {
         notice = null;
         // The size limit is checked again here because this method is public and can be called
-        // without TryDecodeAny.
+        // without TryDecodeBase64Url.
         if (canonical.Length > MaxCanonicalBytes || canonical.Length == 0)
         {
             return false;
@@ -186,7 +186,7 @@ public sealed record RevocationNotice(int Serial, string MinVersion, IReadOnlyLi
 
     // Strict base64url decoder: rejects padding, foreign characters, oversized input and
     // any encoding that does not round-trip to the same text.
-    private static bool TryDecodeAny(string s, int maxBytes, out byte[] bytes)
+    private static bool TryDecodeBase64Url(string s, int maxBytes, out byte[] bytes)
     {
         bytes = [];
         // Base64url uses about 4 characters for every 3 bytes, so a text of maxBytes*2 characters

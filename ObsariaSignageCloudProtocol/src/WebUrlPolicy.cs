@@ -75,7 +75,7 @@ public static class WebUrlPolicy
     {
         // Only the keys listed here, plus list, are accepted; each value other than list's must be
         // exactly one ASCII digit.
-        string[] tail = { "autoplay", "loop", "mute", "controls", "rel", "playsinline", "modestbranding" };
+        string[] playerParameters = { "autoplay", "loop", "mute", "controls", "rel", "playsinline", "modestbranding" };
         var raw = query.TrimStart('?');
         if (raw.Length == 0) return false;
         string? list = null;
@@ -90,7 +90,7 @@ public static class WebUrlPolicy
             var value = pair[(eq + 1)..];
             if (!seen.Add(key)) return false;
             if (key == "list") list = value;
-            else if (Array.IndexOf(tail, key) < 0 || value.Length > 1 || !char.IsAsciiDigit(value[0])) return false;
+            else if (Array.IndexOf(playerParameters, key) < 0 || value.Length > 1 || !char.IsAsciiDigit(value[0])) return false;
         }
         // list must be present; a query made only of player parameters fails here.
         return IsYouTubePlaylistId(list);
@@ -111,7 +111,7 @@ public static class WebUrlPolicy
         // "" + "video" + one numeric id of at most 12 digits.
         if (segments.Length != 3 || segments[0].Length != 0 || segments[1] != "video"
             || segments[2].Length is 0 or > 12 || !segments[2].All(char.IsAsciiDigit)) return false;
-        string[] open = { "autoplay", "loop", "muted", "background", "controls", "title", "byline", "portrait", "dnt" };
+        string[] playerParameters = { "autoplay", "loop", "muted", "background", "controls", "title", "byline", "portrait", "dnt" };
         var raw = uri.Query.TrimStart('?');
         // With no query string, the player URL passes on path alone; the parameter checks below
         // apply only when a query is present.
@@ -129,7 +129,7 @@ public static class WebUrlPolicy
                 // The h value must be 6 to 20 ASCII letters or digits.
                 if (value.Length is < 6 or > 20 || !value.All(char.IsAsciiLetterOrDigit)) return false;
             }
-            else if (Array.IndexOf(open, key) < 0 || value.Length > 1 || !char.IsAsciiDigit(value[0]))
+            else if (Array.IndexOf(playerParameters, key) < 0 || value.Length > 1 || !char.IsAsciiDigit(value[0]))
                 return false;
         }
         return true;
@@ -223,12 +223,11 @@ public static class WebUrlPolicy
             if ((bytes[0] & 0xfe) == 0xfc) return true;                                             // unique-local fc00::/7
             if (bytes[0] == 0x20 && bytes[1] == 0x02) return true;                                  // 2002::/16 6to4
             if (bytes[0] == 0 && bytes[1] == 0x64 && bytes[2] == 0xff && bytes[3] == 0x9b) return true; // 64:ff9b::/96 NAT64
-            var v4Mapped = true;
+            var ipv4Compatible = true;
             // An address with its first 12 bytes all zero, an IPv4-compatible form such as
             // ::a00:1, is blocked outright instead of having its embedded IPv4 part checked.
-            for (var i = 0; i < 12; i++) if (bytes[i] != 0) { v4Mapped = false; break; }
-            if (v4Mapped) return true;
-            return false;
+            for (var i = 0; i < 12; i++) if (bytes[i] != 0) { ipv4Compatible = false; break; }
+            return ipv4Compatible;
         }
         return false;
     }
