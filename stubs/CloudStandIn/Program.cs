@@ -315,7 +315,7 @@ internal sealed class StandInCloud
 
     public Enrolment StartEnrolment(string publicKey, string nonce)
     {
-        var e = new Enrolment(Hex(8), RandomCode(), publicKey, nonce);
+        var e = new Enrolment(RandomHex(8), RandomCode(), publicKey, nonce);
         Enrolments[e.Id] = e;
         return e;
     }
@@ -324,7 +324,7 @@ internal sealed class StandInCloud
     /// "dev-" + player id, and the record with a binding the server key signs.</summary>
     public string Claim(Enrolment e, string? bad)
     {
-        string playerId = "p-" + Hex(6), deviceKeyId = "dev-" + playerId;
+        string playerId = "p-" + RandomHex(6), deviceKeyId = "dev-" + playerId;
         IKeySigner binder = bad == "key" ? new Ed25519KeySigner("srv-unendorsed", Ed25519Crypto.NewSeed()) : _server;
         string nonce = bad == "nonce" ? Envelope.NewNonce() : e.Nonce;
         e.Claimed = new JsonObject
@@ -364,7 +364,7 @@ internal sealed class StandInCloud
 
     public static IResult Error(int status, string error) => Json(new JsonObject { ["error"] = error }, status);
 
-    private static string Hex(int bytes) => Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(bytes));
+    private static string RandomHex(int bytes) => Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(bytes));
 
     private static string RandomCode() =>
         System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("000000", CultureInfo.InvariantCulture);

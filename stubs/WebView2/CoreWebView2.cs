@@ -57,12 +57,12 @@ public sealed class CoreWebView2
     private readonly List<Regex> _filters = new();
     private readonly Dictionary<string, string> _hostFolders = new(StringComparer.OrdinalIgnoreCase);
     private readonly SynchronizationContext? _ui;
-    private readonly Action<CoreWebView2ShownPage> _shown;
+    private readonly Action<ShownPage> _shown;
     private ulong _navigationId;
     private int _scriptId;
 
     internal CoreWebView2(CoreWebView2Environment environment, SynchronizationContext? ui,
-        Action<CoreWebView2ShownPage> shown)
+        Action<ShownPage> shown)
     {
         Environment = environment;
         _ui = ui;
@@ -137,7 +137,7 @@ public sealed class CoreWebView2
         // Without a local answer the page would come from the network, which the stand-in never
         // reaches: it shows the address as loaded.
         int status = answer?.StatusCode ?? 200;
-        _shown(new CoreWebView2ShownPage(uri, answer,
+        _shown(new ShownPage(uri, answer,
             _hostFolders.Select(m => m.Key + " -> " + m.Value).ToList()));
         bool ok = status < 400;
         NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(
@@ -147,7 +147,7 @@ public sealed class CoreWebView2
 
 /// <summary>What the control paints: the address, the local answer it got (if any), and the
 /// virtual host mappings a page would load from.</summary>
-internal sealed record CoreWebView2ShownPage(string Uri, CoreWebView2WebResourceResponse? Answer,
+internal sealed record ShownPage(string Uri, CoreWebView2WebResourceResponse? Answer,
     IReadOnlyList<string> HostMappings);
 
 /// <summary>Stand-in of the browser settings: the switches the player sets.</summary>

@@ -11,7 +11,7 @@ namespace Microsoft.Web.WebView2.WinForms;
 /// <summary>Stand-in of the WinForms browser control.</summary>
 public class WebView2 : Control
 {
-    private CoreWebView2ShownPage? _page;
+    private ShownPage? _page;
 
     public WebView2()
     {
